@@ -1,0 +1,101 @@
+using System;
+using BeetleballMatchRules.Core;
+using BeetleballMatchRules.Rules;
+using Il2Cpp;
+using UnityEngine;
+
+namespace BeetleballMatchRules.Rules;
+
+/// <summary>
+/// The per-map glass walls in a match. The host publishes its layout for the current map in
+/// the lobby data, and clients read it from there.
+/// </summary>
+public static class ArenaWalls
+{
+    const string RootName = "BBMR_ArenaWalls";
+    /// <summary>Host-coords JSON of the arena's current layout (its own, a default, or none).</summary>
+    public const string LobbyKey = "bbmr.walls";
+
+    static GameObject _root;
+    /// <summary>
+    /// Pointer of what the walls were last built for; zero means rebuild.
+    /// </summary>
+    static nint _builtFor;
+    static float _next;
+    static string _published;
+
+    static Material _glass, _rim, _faint;
+    public static Material Glass => Alive(_glass)
+        ? _glass : _glass = WallLayout.MakeMaterial(new Color(0.65f, 0.9f, 1f, 0.12f));
+    public static Material Rim => Alive(_rim)
+        ? _rim : _rim = WallLayout.MakeMaterial(new Color(0.75f, 0.95f, 1f, 0.5f));
+    public static Material Faint => Alive(_faint)
+        ? _faint : _faint = WallLayout.MakeMaterial(new Color(0.65f, 0.9f, 1f, 0.05f));
+    static bool Alive(Material m) => m != null && !m.WasCollected;
+
+    /// <summary>Remove the walls so they are rebuilt, and publish the layout again.</summary>
+    public static void Invalidate()
+    {
+        Remove();
+        _builtFor = IntPtr.Zero;
+        // Clearing the cache forces PublishLayout to write the data again, even when the JSON is
+        // unchanged.
+        _published = null;  // republish: the lobby may be new
+    }
+
+    static void Remove()
+    {
+        if (_root != null && !_root.WasCollected)
+            UnityEngine.Object.Destroy(_root);
+        _root = null;
+    }
+
+    // --- Lobby data: the host's walls for the scene, for every client ----------------------
+
+    /// <summary>Host: publish this map's walls (own file or scene default) so clients show them.</summary>
+    static void PublishLayout()
+    {
+        // With no saved file, an empty layout is published, so clients drop walls left over from
+        // an earlier map.
+        WallLayout l = WallLayout.Load(Mod.CurrentScene) ?? new WallLayout { Scene = Mod.CurrentScene };
+        string json = l.ToJson(false);
+        // Skips the lobby write when nothing changed since the last publish.
+        if (json == _published)
+            return;
+        try
+        {
+            Session.CurrentLobby?.SetData(LobbyKey, json);
+            // Only recorded after SetData returns, so a failed or thrown write is tried again next
+            // time.
+            _published = json;
+        }
+        catch (Exception ex)
+        {
+            Mod.Log.Warning("[walls] publish failed: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Client: the host's walls for THIS scene; a stale layout from another map is rejected by
+    /// the scene name.
+    /// </summary>
+    static bool TryReadHostLayout(out WallLayout layout)
+    {
+        layout = null;
+        try
+        {
+            WallLayout l = WallLayout.FromJson(Session.CurrentLobby?.GetData(LobbyKey));
+            // Missing, unparsable or other-map data all come back as false.
+            if (l == null || l.Scene != Mod.CurrentScene)
+                return false;
+            layout = l;
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    static float _seenAt = -1f;
+}
