@@ -4,6 +4,8 @@ using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
 using UnityEngine.SceneManagement;
 
+[assembly: MelonInfo(typeof(BeetleballMatchRules.Mod), "Beetleball Match Rules", "0.1.0", "BeetleballMatchRules")]
+
 namespace BeetleballMatchRules;
 
 /// <summary>
@@ -46,6 +48,8 @@ public class Mod : MelonMod
         DungPatches.ResetFlags();
         Session.Tick(Local);                             // Local = current settings
         UI.LobbyRulesPanel.Tick();
+        UI.RulesMenu.Update();
+        UI.WallEditor.Update();
         KickoffFreeze.Tick();
         ArenaWalls.Tick();
         // New received rules (client): notify once per game.
@@ -59,7 +63,11 @@ public class Mod : MelonMod
         }
     }
 
-    public override void OnGUI() => UI.RulesMenu.Draw();
+    public override void OnGUI()
+    {
+        UI.RulesMenu.Draw();
+        UI.WallEditor.Draw();
+    }
 
     /// <summary>
     /// Reference check: a new received instance, not changed content, triggers a new toast.

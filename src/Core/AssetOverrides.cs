@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2Cpp;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 
 namespace BeetleballMatchRules.Core;

@@ -152,8 +152,10 @@ public sealed class RuleSet
     /// </summary>
     public RuleSet Clone() => FromJson(ToJson(indented: false));
 
+    /// <summary>Brings every set value into its rule's Min..Max, stored the way Set stores it.</summary>
     public RuleSet Sanitize()
     {
+        foreach (var f in RuleField.All) f.Set(this, f.Get(this));
         return this;
     }
 

@@ -2,6 +2,7 @@ using System;
 using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
 using Il2Cpp;
+using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace BeetleballMatchRules.Rules;
@@ -41,6 +42,58 @@ public static class ArenaWalls
         // Clearing the cache forces PublishLayout to write the data again, even when the JSON is
         // unchanged.
         _published = null;  // republish: the lobby may be new
+    }
+
+    /// <summary>
+    /// A few times a second: the host publishes its layout; walls stand while a match runs with
+    /// "Glass walls" on in the rules in force and the editor closed, built once per match and
+    /// again after Invalidate or, on a client, when the host's layout changes.
+    /// </summary>
+    public static void Tick()
+    {
+        if (Time.unscaledTime < _next)
+            return;
+        _next = Time.unscaledTime + 0.25f;
+        if (Session.Role == Role.Host)
+            PublishLayout();
+
+        MatchStateController match = MatchStateController.Instance;
+        RuleSet rules = Session.Active;
+        if (match == null || rules?.ArenaWalls != true || UI.WallEditor.Open)
+        {
+            Remove();
+            _builtFor = IntPtr.Zero;
+            return;
+        }
+
+        WallLayout layout = null;
+        if (Session.Role != Role.Client)
+            layout = WallLayout.Load(Mod.CurrentScene);
+        else
+        {
+            TryReadHostLayout(out layout);
+            string seen = layout?.ToJson(false) ?? "";
+            // On a client the cache holds the host's layout the walls were built from.
+            if (seen != _published)
+            {
+                _published = seen;
+                _builtFor = IntPtr.Zero;
+            }
+        }
+
+        nint id = ((Il2CppObjectBase)match).Pointer;
+        if (_builtFor == id)
+            return;
+        Remove();
+        _builtFor = id;
+        if (layout == null || layout.IsEmpty)
+            return;
+
+        _root = new GameObject(RootName);
+        (int layer, PhysicsMaterial surface) = WallLayout.WallPhysics(rules.WallsNotWalkable == true);
+        foreach ((Vector3 a, Vector3 b) in layout.Segments(match))
+            WallLayout.AddWall(_root.transform, a, b, layout.Height, layer, Glass, Rim, Faint, true, surface);
+        Mod.Log.Msg($"[walls] {_root.transform.childCount} pieces for {Mod.CurrentScene}");
     }
 
     static void Remove()

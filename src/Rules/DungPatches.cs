@@ -1,6 +1,7 @@
 using System;
 using BeetleballMatchRules.Core;
 using Il2Cpp;
+using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace BeetleballMatchRules.Rules;
@@ -25,6 +26,7 @@ public static class DungPatches
     static int _singleBallFrame = -1;
     static int _centerBallFrame = -1;
     static nint _singleBallMatch;
+    static TeamType _scoredOn;
 
     // ---- Registration ----
 
@@ -43,6 +45,8 @@ public static class DungPatches
         p.Postfix(typeof(NetworkPrefabSpawner), nameof(NetworkPrefabSpawner.SpawnDungBallAsServer), nameof(SpawnPostfix), typeof(DungPatches));
 
         p.Prefix(typeof(DungBall), nameof(DungBall.IncrementSize_ServerRpc), nameof(IncrementSizePrefix), typeof(DungPatches));
+
+        p.Prefix(typeof(MatchStateController), nameof(MatchStateController.BallEnteredGoalHandler), nameof(GoalPrefix), typeof(DungPatches));
     }
 
     public static void ResetFlags()
@@ -87,6 +91,34 @@ public static class DungPatches
             return team == SingleBallTeam(__instance, single);   // one ball, at the first team asked
         return true;
     }
+
+    /// <summary>
+    /// The team that keeps its kickoff ball under "only one kickoff ball", asked once per team in
+    /// the same kickoff frame and answering both the same. A match's first kickoff answers None
+    /// (the ball goes to the center); later ones alternate sides (mode 1) or go to the team that
+    /// was just scored on (mode 2).
+    /// </summary>
+    static TeamType SingleBallTeam(MatchStateController match, int mode)
+    {
+        if (_singleBallFrame == Time.frameCount)
+            return _singleBallTeam;
+        _singleBallFrame = Time.frameCount;
+        nint id = ((Il2CppObjectBase)match).Pointer;
+        if (_singleBallMatch != id)
+        {
+            _singleBallMatch = id;
+            _scoredOn = TeamType.None;
+            _singleBallTeam = TeamType.None;
+        }
+        else if (mode == 2 && _scoredOn != TeamType.None)
+            _singleBallTeam = _scoredOn;
+        else
+            _singleBallTeam = _singleBallTeam == TeamType.Home ? TeamType.Away : TeamType.Home;
+        return _singleBallTeam;
+    }
+
+    /// <summary>Remembers whose goal the ball entered: that team was scored on.</summary>
+    public static void GoalPrefix(TeamType team) => _scoredOn = team;
 
     /// <summary>
     /// The ball size for a starting ball (any of them): full grown when that toggle is active,

@@ -174,8 +174,8 @@ public sealed class WallLayout
 
 		if (Mirror > 0 && match != null)
 		{
-			Vector3 a = match.GetGoalPosition(TeamType.Blue);
-			Vector3 b = match.GetGoalPosition(TeamType.Red);
+			Vector3 a = match.GetGoalPosition(TeamType.Home);
+			Vector3 b = match.GetGoalPosition(TeamType.Away);
 			Vector3 c = (a + b) * 0.5f;
 			// Flattened so the mirror planes stand upright even when the goals sit at different
 			// heights.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using BeetleballMatchRules.Core;
 using Il2Cpp;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;

@@ -364,7 +364,7 @@ public static class WallEditor
             // well.
             foreach ((Vector3 a, Vector3 b) in _layout.Segments(match))
                 WallLayout.AddWall(_preview.transform, a, b, _layout.Height,
-                    layer, GlassMat, RimMat, FaintMat, live: true, mat);
+                    layer, GlassMat, RimMat, FaintMat, collide: true, mat);
         }
         catch (Exception ex)
         {
