@@ -203,7 +203,7 @@ public sealed class RuleField
         var d = Math.Clamp(value.Value, Attr.Min, Attr.Max);
         object boxed =
             _valueType == typeof(bool) ? d >= 0.5
-            : _valueType == typeof(int) ? (int)Math.Round(d)
+            : _valueType == typeof(int) ? (object)(int)Math.Round(d)
             : (float)Math.Round(d, 3);
         Field.SetValue(r, boxed);
     }
