@@ -23,14 +23,19 @@ namespace Il2Cpp
         internal static DungBallDataSO Current => UnityEngine.Object.Live.OfType<DungBallDataSO>().First(d => d.name == "Data_DungBall");
     }
 
-    public struct BeetleStats
+    /// <summary>The game's stats struct, which the interop hands out as a wrapper object.</summary>
+    public sealed class BeetleStats : Il2CppSystem.Object
     {
         public float MoveSpeed, JumpForce, HeadbuttCooldown, ShootBallForceMinSize, ShootBallForceMaxSize;
+        internal BeetleStats Copy() => (BeetleStats)MemberwiseClone();
     }
 
     public sealed class BeetleStatsSO : ScriptableObject
     {
-        public BeetleStats Data;
+        private BeetleStats _data = new();
+
+        /// <summary>A struct field: read and written as a copy.</summary>
+        public BeetleStats Data { get => _data.Copy(); set => _data = value.Copy(); }
     }
 
     public sealed class GameModeSO : ScriptableObject
