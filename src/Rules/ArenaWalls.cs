@@ -62,7 +62,6 @@ public static class ArenaWalls
         if (match == null || rules?.ArenaWalls != true || UI.WallEditor.Open)
         {
             Remove();
-            _builtFor = IntPtr.Zero;
             return;
         }
 
