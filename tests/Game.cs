@@ -8,7 +8,6 @@ using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
 using GameHost;
 using Il2Cpp;
-using Il2CppInterop.Runtime;
 using UnityEngine;
 using Xunit;
 
@@ -64,9 +63,8 @@ public static class Game
         while (!OnScreen.Contains($"[{name}]"));
     }
 
-    public static T[] All<T>() where T : UnityEngine.Object => Resources.FindObjectsOfTypeAll(Il2CppType.Of<T>()).OfType<T>().ToArray();
     public static List<DungBall> Balls => Host.Balls();
     public static MatchStateController Match => MatchStateController.Instance;
 
-    public static List<BoxCollider> Walls => All<BoxCollider>().Where(c => c.name == "WallCollider").ToList();
+    public static List<BoxCollider> Walls => Host.All<BoxCollider>().Where(c => c.name == "WallCollider").ToList();
 }

@@ -101,9 +101,9 @@ public class JobTests
     {
         var rules = new RuleSet { DungMaxSize = 7, DungMassMult = 2, DungGravityMult = 0.5f, BeetleSpeedMult = 1.5f, BeetleJumpMult = 2,
             HeadbuttCooldownMult = 0.5f, ShotPowerMult = 2, MergesPastMaxToExplode = 10, MatchSeconds = 120 };
-        DungBallDataSO dung = All<DungBallDataSO>().First();
-        BeetleStatsSO beetle = All<BeetleStatsSO>().First();
-        GameModeSO mode = All<GameModeSO>().First();
+        DungBallDataSO dung = Host.All<DungBallDataSO>().First();
+        BeetleStatsSO beetle = Host.All<BeetleStatsSO>().First();
+        GameModeSO mode = Host.All<GameModeSO>().First();
         var physics = (7, 2f, 0.5f, 12f, 20f, 0.5f, 20f, 40f);
         (int, float, float, float, float, float, float, float) Physics() => (dung.MaxSize, dung.BaseMass, dung.GravityMult, beetle.Data.MoveSpeed,
             beetle.Data.JumpForce, beetle.Data.HeadbuttCooldown, beetle.Data.ShootBallForceMinSize, beetle.Data.ShootBallForceMaxSize);
@@ -126,7 +126,7 @@ public class JobTests
         Start(new RuleSet { BunniesEnabled = false }, "host", "match", "frame", "bunny");
         Assert.Equal(2, Balls.Count);
         Start(new RuleSet { BunnyInterval = 4, DungPerDrop = 3, DropSize = 2, IndestructibleDung = true }, "host", "match", "frame", "bunny");
-        Assert.Equal(4f, All<BunnySpawner>().Single().spawnInterval);
+        Assert.Equal(4f, Host.All<BunnySpawner>().Single().spawnInterval);
         Assert.Equal(new[] { 1, 1, 2, 2, 2 }, Balls.Select(b => b.Size));
         Run("grow 1 9");
         Assert.Equal(5, Balls[0].Size);
@@ -173,7 +173,7 @@ public class JobTests
         bool Pinned(int i) => Balls[i].GetComponent<Rigidbody>().constraints ==
             (RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ | RigidbodyConstraints.FreezeRotation);
         Assert.True(Pinned(0) && Pinned(1));
-        GameObject ground = All<BoxCollider>().First(c => c.name == "Ground").gameObject;
+        GameObject ground = Host.All<BoxCollider>().First(c => c.name == "Ground").gameObject;
         Balls[0].OnCollisionEnter(new Collision { gameObject = ground });
         Assert.True(Pinned(0));
         Run("touch 1");
@@ -257,9 +257,9 @@ public class JobTests
     {
         Start(new RuleSet { DungMaxSize = 9, MergesPastMaxToExplode = 20, BeetleSpeedMult = 3, MatchSeconds = 60 }, "host", "frame");
         Host.Mod.OnDeinitializeMelon();
-        DungBallDataSO dung = All<DungBallDataSO>().First();
+        DungBallDataSO dung = Host.All<DungBallDataSO>().First();
         Assert.Equal((5, 3), (dung.MaxSize, dung.NumRequiredBallsPastMaxToExplode));
-        Assert.Equal(8f, All<BeetleStatsSO>().First().Data.MoveSpeed);
-        Assert.Equal(600, All<GameModeSO>().First().MatchDuration);
+        Assert.Equal(8f, Host.All<BeetleStatsSO>().First().Data.MoveSpeed);
+        Assert.Equal(600, Host.All<GameModeSO>().First().MatchDuration);
     }
 }

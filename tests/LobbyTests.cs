@@ -11,7 +11,7 @@ namespace BeetleballMatchRules.Tests;
 
 public class LobbyTests
 {
-    static GameObject Screen => All<GameObject>().Single(g => g.name == "BBMR_MatchRulesScreen");
+    static GameObject Screen => Host.All<GameObject>().Single(g => g.name == "BBMR_MatchRulesScreen");
 
     static string Text(Transform row, string path) => row.Find(path).GetComponent<TMP_Text>().text;
 
@@ -49,7 +49,7 @@ public class LobbyTests
         Assert.Equal("Host's rules (read-only)", Status);
 
         Run("scene Lobby", "wait 1");
-        Assert.Single(All<GameObject>(), g => g.name == "BBMR_MatchRulesScreen");
-        Assert.Single(All<GameObject>(), g => g.name == "Button_MatchRules");
+        Assert.Single(Host.All<GameObject>(), g => g.name == "BBMR_MatchRulesScreen");
+        Assert.Single(Host.All<GameObject>(), g => g.name == "Button_MatchRules");
     }
 }

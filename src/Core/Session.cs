@@ -53,11 +53,11 @@ public static class Session
 
         if (lobby != null && lobby.GetMemberData(Lobby.LocalPlayer, VersionKey) != Version)
             lobby.SetMemberData(VersionKey, Version);
-        if (Role == Role.Host && lobby!.GetData(RulesKey) != local.ToJson(false))
-            lobby.SetData(RulesKey, local.ToJson(false));
         ReadReceived(Role == Role.Client ? lobby!.GetData(RulesKey) : "");
-
         string? json = Active?.ToJson(false);
+        if (Role == Role.Host && lobby!.GetData(RulesKey) != json)
+            lobby.SetData(RulesKey, json!);
+
         if (!_reapply && Role == _appliedRole && json == _appliedJson)
             return;
         _reapply = false;

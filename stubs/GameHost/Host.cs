@@ -109,7 +109,7 @@ public static class Host
         }
     }
 
-    private static IEnumerable<T> All<T>() where T : Object => Resources.FindObjectsOfTypeAll(Il2CppType.Of<T>()).OfType<T>();
+    public static IEnumerable<T> All<T>() where T : Object => Resources.FindObjectsOfTypeAll(Il2CppType.Of<T>()).OfType<T>();
 
     private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
