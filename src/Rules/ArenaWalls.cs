@@ -66,9 +66,7 @@ public static class ArenaWalls
         }
 
         WallLayout layout = null;
-        if (Session.Role != Role.Client)
-            layout = WallLayout.Load(Mod.CurrentScene);
-        else
+        if (Session.Role == Role.Client)
         {
             TryReadHostLayout(out layout);
             string seen = layout?.ToJson(false) ?? "";
@@ -85,6 +83,8 @@ public static class ArenaWalls
             return;
         Remove();
         _builtFor = id;
+        if (Session.Role != Role.Client)
+            layout = WallLayout.Load(Mod.CurrentScene);
         if (layout == null || layout.IsEmpty)
             return;
 
