@@ -345,9 +345,9 @@ public static class RulesMenu
         catch (Exception ex)
         {
             Mod.Log.Warning($"[menu] draw failed: {ex.Message}");
-            // Closing stops a repeated draw error from flooding the log every frame. It bypasses
-            // SetOpen, so any input lock taken earlier is not released here.
-            Open = false;
+            // Closing stops a repeated draw error from flooding the log every frame. SetOpen also
+            // releases the input lock taken when the menu opened.
+            SetOpen(false);
         }
     }
 
@@ -421,8 +421,8 @@ public static class RulesMenu
             sb.AppendLine($"  {member.Name}: {ver}");
         }
 
-        // Checks the local rule copy, not Shown, so on a client this reflects the local settings.
-        if (Mod.Local.HasAllPlayersRules && members.Any(m => string.IsNullOrEmpty(m.Version)))
+        // Checks Shown, the rules in force: on a client that is the host's rules.
+        if (Shown.HasAllPlayersRules && members.Any(m => string.IsNullOrEmpty(m.Version)))
         {
             sb.AppendLine("\n<color=#ffb04d>Physics & Arena rules are on, but some players don't have the mod.</color>");
         }
