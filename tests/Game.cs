@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using BeetleballMatchRules;
 using BeetleballMatchRules.Core;
@@ -66,5 +65,5 @@ public static class Game
     public static List<DungBall> Balls => Host.Balls();
     public static MatchStateController Match => MatchStateController.Instance;
 
-    public static List<BoxCollider> Walls => Host.All<BoxCollider>().Where(c => c.name == "WallCollider").ToList();
+    public static List<BoxCollider> Walls => Host.Walls();
 }

@@ -220,6 +220,9 @@ public static class Host
     /// <summary>The balls on the pitch, numbered from 1 in spawn order.</summary>
     public static List<DungBall> Balls() => All<DungBall>().Where(b => b.gameObject.scene.IsValid()).ToList();
 
+    /// <summary>The colliders of the glass walls standing in the arena.</summary>
+    public static List<BoxCollider> Walls() => All<BoxCollider>().Where(c => c.name == "WallCollider").ToList();
+
     private static DungBall Ball(string number) => Balls()[int.Parse(number) - 1];
 
     // ---- The custom lobby's UI ----
@@ -310,7 +313,7 @@ public static class Host
             bool pinned = (balls[i].GetComponent<Rigidbody>().constraints & RigidbodyConstraints.FreezePositionX) != 0;
             Console.WriteLine($"ball {i + 1}: size {balls[i].Size} at {balls[i].transform.position}{(pinned ? " pinned" : "")}");
         }
-        List<BoxCollider> walls = All<BoxCollider>().Where(c => c.name == "WallCollider").ToList();
+        List<BoxCollider> walls = Walls();
         Console.WriteLine($"walls: {walls.Count} colliders" + string.Concat(walls.Select(w => w.gameObject.layer).Distinct().Select(l => $", layer {l}")));
         string folder = Path.Combine(MelonEnvironment.UserDataDirectory, "MatchRules");
         if (Directory.Exists(folder))
