@@ -2,7 +2,6 @@ using System;
 using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace BeetleballMatchRules.Rules;
@@ -78,7 +77,7 @@ public static class ArenaWalls
             }
         }
 
-        nint id = ((Il2CppObjectBase)match).Pointer;
+        nint id = match.Pointer;
         if (_builtFor == id)
             return;
         Remove();

@@ -1,7 +1,6 @@
 using System;
 using BeetleballMatchRules.Core;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace BeetleballMatchRules.Rules;
@@ -103,7 +102,7 @@ public static class DungPatches
         if (_singleBallFrame == Time.frameCount)
             return _singleBallTeam;
         _singleBallFrame = Time.frameCount;
-        nint id = ((Il2CppObjectBase)match).Pointer;
+        nint id = match.Pointer;
         if (_singleBallMatch != id)
         {
             _singleBallMatch = id;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace BeetleballMatchRules.Rules;
 
@@ -76,7 +75,7 @@ public static class KickoffFreeze
 
 			// A second Freeze on the same ball replaces the pending entry and takes the ball's
 			// current constraints as the ones to give back.
-			Balls[((Il2CppObjectBase)ball).Pointer] = new Entry
+			Balls[ball.Pointer] = new Entry
 			{
 				Ball = ball,
 				Body = body,
@@ -162,7 +161,7 @@ public static class KickoffFreeze
 	private static void Release(DungBall ball, string how)
 	{
 		// A touch on a ball that is not registered does nothing and logs nothing.
-		if (ball == null || !Balls.Remove(((Il2CppObjectBase)ball).Pointer, out Entry? entry))
+		if (ball == null || !Balls.Remove(ball.Pointer, out Entry? entry))
 		{
 			return;
 		}
@@ -203,7 +202,7 @@ public static class KickoffFreeze
 	{
 		// Only a registered ball cares about collisions; the early exit keeps ground contact
 		// cheap.
-		if (Balls.Count == 0 || !Balls.ContainsKey(((Il2CppObjectBase)__instance).Pointer) || collision == null)
+		if (Balls.Count == 0 || !Balls.ContainsKey(__instance.Pointer) || collision == null)
 		{
 			return;
 		}

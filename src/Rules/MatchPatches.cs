@@ -1,7 +1,6 @@
 using BeetleballMatchRules.Core;
 using HarmonyLib;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace BeetleballMatchRules.Rules;
 
@@ -52,12 +51,12 @@ public static class MatchPatches
 
 		// Stops the time remaining being reset to full each time the countdown starts again on the
 		// same controller.
-		if (_timerSetFor == ((Il2CppObjectBase)__instance).Pointer)
+		if (_timerSetFor == __instance.Pointer)
 		{
 			return;
 		}
 
-		_timerSetFor = ((Il2CppObjectBase)__instance).Pointer;
+		_timerSetFor = __instance.Pointer;
 		__instance.MatchSecondsRemaining.Value = secs;
 		Mod.Log.Msg($"[match] timer set to {secs}s");
 	}

@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using BeetleballMatchRules.Core;
 using HarmonyLib;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes;
 using MelonLoader.Utils;
 using UnityEngine;
 using Rendering = UnityEngine.Rendering;
@@ -406,7 +405,7 @@ public sealed class WallLayout
 		{
 			// Built again if the native object has been collected, since the cached wrapper would
 			// then be stale.
-			if (_slippery != null && !((Il2CppObjectBase)_slippery).WasCollected)
+			if (_slippery != null && !_slippery.WasCollected)
 			{
 				return _slippery;
 			}

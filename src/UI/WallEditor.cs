@@ -4,7 +4,6 @@ using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
 using Il2Cpp;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine.InputSystem;
 
 namespace BeetleballMatchRules.UI;
