@@ -26,7 +26,7 @@ public sealed class WallLayout
 	/// How high the walls stand, in metres. <see cref="Infinite"/> or more means a
 	/// wall with no top.
 	/// </summary>
-	public float Height { get; set; } = 1000;
+	public float Height { get; set; } = Infinite;
 
 	/// <summary>
 	/// Heights are stored as plain numbers, so this value stands for "no top" in saved layouts.
@@ -152,7 +152,7 @@ public sealed class WallLayout
 			return null;
 		}
 
-		return JsonSerializer.Deserialize<WallLayout>(json, (JsonSerializerOptions?)null);
+		return JsonSerializer.Deserialize<WallLayout>(json);
 	}
 
 	/// <summary>
@@ -232,11 +232,10 @@ public sealed class WallLayout
 		float bottom = Mathf.Min(a.y, b.y);
 		float top = Mathf.Max(a.y, b.y);
 		bool infinite = IsInfinite(height);
-		float visibleBottom = bottom;
 
 		// An infinite wall's collider reaches as far below the bottom edge as it does
 		// above the top; a finite one goes 3m below.
-		float colliderBottom = infinite ? visibleBottom - Infinite : visibleBottom - 3f;
+		float colliderBottom = infinite ? bottom - Infinite : bottom - 3f;
 
 		// Centre the piece on the line, square to the drawn top so sloped walls are
 		// tall enough at every point along their length.
@@ -267,12 +266,11 @@ public sealed class WallLayout
 		{
 			// Solid glass a short way below and above the line, fading out beyond that,
 			// and gone by FadedGlass.
-			const float fadedGlass = FadedGlass;
 			// With the line at y=0 that gives a faint panel from -80 to -30, solid glass from -30
 			// to +30, and a faint panel from +30 to +80.
-			Panel(root, "GlassFadeDown", mid, rot, visibleBottom - fadedGlass, visibleBottom - VisibleGlass, Thickness, lengthPad, faint);
-			Panel(root, "Glass", mid, rot, visibleBottom - VisibleGlass, top + VisibleGlass, Thickness, lengthPad, glass);
-			Panel(root, "GlassFadeUp", mid, rot, top + VisibleGlass, top + fadedGlass, Thickness, lengthPad, faint);
+			Panel(root, "GlassFadeDown", mid, rot, bottom - FadedGlass, bottom - VisibleGlass, Thickness, lengthPad, faint);
+			Panel(root, "Glass", mid, rot, bottom - VisibleGlass, top + VisibleGlass, Thickness, lengthPad, glass);
+			Panel(root, "GlassFadeUp", mid, rot, top + VisibleGlass, top + FadedGlass, Thickness, lengthPad, faint);
 		}
 		else
 		{

@@ -143,7 +143,7 @@ public static class WallEditor
         if (kb.homeKey.wasPressedThisFrame && !WallLayout.IsInfinite(_layout.Height))
         {
             // Example: 58 + 2 = 60 stays 60, while 60 + 2 = 62 is over MaxHeight and becomes 1000.
-            _layout.Height = _layout.Height + HeightStep > MaxHeight ? 1000f
+            _layout.Height = _layout.Height + HeightStep > MaxHeight ? WallLayout.Infinite
                 : _layout.Height + HeightStep;
             Rebuild(match);
         }
@@ -191,8 +191,7 @@ public static class WallEditor
             return;
         }
         // Maps with no saved file start from an empty layout.
-        WallLayout layout = WallLayout.Load(Mod.CurrentScene) ?? new WallLayout { Scene = Mod.CurrentScene };
-        _layout = layout;
+        _layout = WallLayout.Load(Mod.CurrentScene) ?? new WallLayout { Scene = Mod.CurrentScene };
         // Overwrites the name stored in the file so Save and the scene check in Update use the
         // current scene name.
         _layout.Scene = Mod.CurrentScene;   // the name the server actually reported
