@@ -111,8 +111,8 @@ namespace BeetleballMatchRules.UI
 
             // The screen must exist before the container, because the container lives inside the
             // cloned scroll content.
-            _screen = BuildScreen(lobbyScreen, out var content2);
-            _container = BuildContainer(content2);
+            _screen = BuildScreen(lobbyScreen, out var screenContent);
+            _container = BuildContainer(screenContent);
             var root = _container.transform;
 
             _statusLabel = AddHeader(headerTemplate, root, "");
@@ -133,7 +133,7 @@ namespace BeetleballMatchRules.UI
             }
             // Runs only after every row is added, since the height is summed from the children
             // already present.
-            FitContainer(content2);
+            FitContainer(screenContent);
 
             _button = BuildOpenButton(advanced, cfg);
             Mod.Log.Msg($"[lobby-ui] 'match rules' button and screen added ({Rows.Count} rules).");
@@ -383,7 +383,7 @@ namespace BeetleballMatchRules.UI
             SetText(t, text);
             var b = go.GetComponentInChildren<Button>(true);
             b.onClick = new Button.ButtonClickedEvent();
-            b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityAction>((Action)onClick));
+            b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityAction>(onClick));
             Controls.Add(b);
             return t;
         }
@@ -424,7 +424,7 @@ namespace BeetleballMatchRules.UI
             slider.minValue = 0;
             slider.maxValue = steps;
             slider.onValueChanged.AddListener(DelegateSupport.ConvertDelegate<UnityAction<float>>((Action<float>)
-                (v => Set(field, a.Min + Math.Round((double)v) * a.Step))));
+                (v => Set(field, a.Min + Math.Round(v) * a.Step))));
             Controls.Add(slider);
 
             // Choice values are longer; shrink the slider column instead of wrapping.
