@@ -95,7 +95,7 @@ public static class AssetOverrides
                 var key = so.Pointer.ToString();
                 // An unset DungMaxSize returns the original, which the equality check turns into a
                 // no-op.
-                SetInt(key + ".MaxSize", () => so.MaxSize, v => so.MaxSize = v, _ => rules.DungMaxSize ?? _);
+                SetInt(key + ".MaxSize", () => so.MaxSize, v => so.MaxSize = v, o => rules.DungMaxSize ?? o);
                 SetFloat(key + ".BaseMass", () => so.BaseMass, v => so.BaseMass = v,
                     o => o * (rules.DungMassMult ?? 1f));
                 SetFloat(key + ".GravityMult", () => so.GravityMult, v => so.GravityMult = v,

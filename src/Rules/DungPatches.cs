@@ -137,9 +137,9 @@ public static class DungPatches
     {
         try
         {
-            if (match.MapInitializer?.GetSuddenDeathStartingBallSpawnPoint() is { } cell
-                && cell != Vector3.zero)
-                return cell;
+            if (match.MapInitializer?.GetSuddenDeathStartingBallSpawnPoint() is { } spawnPoint
+                && spawnPoint != Vector3.zero)
+                return spawnPoint;
         }
         catch (Exception ex) { Mod.Log.Warning("[dung] neutral spot lookup failed: " + ex.Message); }
         return (match.GetGoalPosition(TeamType.Home) + match.GetGoalPosition(TeamType.Away)) * 0.5f
