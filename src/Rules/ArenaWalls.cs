@@ -1,6 +1,5 @@
 using System;
 using BeetleballMatchRules.Core;
-using BeetleballMatchRules.Rules;
 using Il2Cpp;
 using UnityEngine;
 
@@ -147,6 +146,4 @@ public static class ArenaWalls
             return false;
         }
     }
-
-    static float _seenAt = -1f;
 }
