@@ -119,12 +119,12 @@ public sealed class RuleSet
     [Rule(Tab.AllPlayers, "Ball shot power", 1, 0.25, 4, 0.05, Tier.AllPlayers, Unit = Unit.Multiplier)]
     public float? ShotPowerMult;
 
+    public const bool AllowAllPlayersRules = true;
+
     /// <summary>
     /// Unset fields are omitted on write, so a preset's JSON lists only the rules it changes, and
     /// two rule sets with the same values give the same JSON.
     /// </summary>
-    public const bool AllowAllPlayersRules = true;
-
     private static readonly JsonSerializerOptions Json = new()
     {
         IncludeFields = true,
@@ -249,7 +249,7 @@ public sealed class RuleField
         .Select(f => new RuleField(f))
         .ToList();
 
-    public static readonly IReadOnlyList<RuleField> Visible = All.Where(f => true).ToList();
+    public static readonly IReadOnlyList<RuleField> Visible = All;
 
     /// <summary>
     /// A tab is listed only if at least one visible rule belongs to it.
