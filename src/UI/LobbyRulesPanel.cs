@@ -179,7 +179,7 @@ namespace BeetleballMatchRules.UI
                 // exit button closes only this clone.
                 exit.onClick = new Button.ButtonClickedEvent();
                 exit.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityAction>(
-                    (Action)CloseScreen));
+                    CloseScreen));
             }
 
             _menu = screen.GetComponent<MenuScreen>();
@@ -199,7 +199,7 @@ namespace BeetleballMatchRules.UI
             SetText(button.GetComponentInChildren<TMP_Text>(true), "match rules");
             var b = button.GetComponentInChildren<Button>(true);
             b.onClick = new Button.ButtonClickedEvent();             // fresh delegate, not the cloned one
-            b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityAction>((Action)OpenScreen));
+            b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityAction>(OpenScreen));
             return button;
         }
 
@@ -470,7 +470,7 @@ namespace BeetleballMatchRules.UI
             if (!Editable || _refreshing) return;
             // A value equal to the built-in default stores as unset.
             field.Set(Mod.Local, Math.Abs(value - field.Attr.Default)
-                < field.Attr.Step / 2 ? (double?)null : value);
+                < field.Attr.Step / 2 ? null : value);
             RulesMenu.NotifyChanged();
         }
 
