@@ -1,8 +1,6 @@
-using HarmonyLib;
 using MelonLoader;
 using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
-using UnityEngine.SceneManagement;
 
 [assembly: MelonInfo(typeof(BeetleballMatchRules.Mod), "Beetleball Match Rules", "0.1.0", "BeetleballMatchRules")]
 

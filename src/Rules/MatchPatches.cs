@@ -1,5 +1,4 @@
 using BeetleballMatchRules.Core;
-using HarmonyLib;
 using Il2Cpp;
 
 namespace BeetleballMatchRules.Rules;

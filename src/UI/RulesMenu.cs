@@ -6,7 +6,6 @@ using BeetleballMatchRules.Core;
 using Il2Cpp;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace BeetleballMatchRules.UI;
 
