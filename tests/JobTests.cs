@@ -15,7 +15,7 @@ namespace BeetleballMatchRules.Tests;
 public class JobTests
 {
     [Fact]
-    public void J1_Load_lays_out_presets_and_applies_every_patch()
+    public void Load_lays_out_presets_and_applies_every_patch()
     {
         string log = LoadLog;
         int patches = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
@@ -29,7 +29,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_Menu_tabs_rows_changes_and_read_only_client()
+    public void Menu_tabs_rows_changes_and_read_only_client()
     {
         Start(new RuleSet(), "host", "scene Arena", "match", "key f6", "frame");
         Assert.Contains("bbmr.menu", PlayerInputManager.Locks);
@@ -55,7 +55,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_Presets_load_and_save_from_the_menu()
+    public void Presets_load_and_save_from_the_menu()
     {
         Start(new RuleSet(), "host", "key f6", "frame");
         Tab("Presets");
@@ -73,7 +73,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_Host_publishes_rules_and_client_receives_them()
+    public void Host_publishes_rules_and_client_receives_them()
     {
         Start(new RuleSet { GoalsToWin = 7, DungMaxSize = 8 }, "host", "member Carl 0.1.0", "member Dan", "frame");
         string json = Lobby.Current.GetData("bbmr.rules");
@@ -97,7 +97,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_Asset_overrides_for_host_and_client_and_restore()
+    public void Asset_overrides_for_host_and_client_and_restore()
     {
         var rules = new RuleSet { DungMaxSize = 7, DungMassMult = 2, DungGravityMult = 0.5f, BeetleSpeedMult = 1.5f, BeetleJumpMult = 2,
             HeadbuttCooldownMult = 0.5f, ShotPowerMult = 2, MergesPastMaxToExplode = 10, MatchSeconds = 120 };
@@ -121,7 +121,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_Dung_rules_on_bunnies_and_growth()
+    public void Dung_rules_on_bunnies_and_growth()
     {
         Start(new RuleSet { BunniesEnabled = false }, "host", "match", "frame", "bunny");
         Assert.Equal(2, Balls.Count);
@@ -135,7 +135,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_Kickoff_balls_count_size_and_center_ball()
+    public void Kickoff_balls_count_size_and_center_ball()
     {
         Start(new RuleSet { StartingBallsPerTeam = 0 }, "host", "frame", "match");
         Assert.Empty(Balls);
@@ -148,7 +148,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_Single_kickoff_ball_alternates_or_goes_to_the_scored_on_team()
+    public void Single_kickoff_ball_alternates_or_goes_to_the_scored_on_team()
     {
         Start(new RuleSet { SingleStartingBall = 1 }, "host", "frame", "match");
         Assert.Equal(new Vector3(0, 1, 0), Balls.Single().transform.position);
@@ -167,7 +167,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_Kickoff_freeze_pins_until_touched_or_bumped()
+    public void Kickoff_freeze_pins_until_touched_or_bumped()
     {
         Start(new RuleSet { FreezeKickoffBall = true }, "host", "frame", "match", "frame");
         bool Pinned(int i) => Balls[i].GetComponent<Rigidbody>().constraints ==
@@ -184,7 +184,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_Match_rules_goals_pause_time_and_points()
+    public void Match_rules_goals_pause_time_and_points()
     {
         Start(new RuleSet { GoalsToWin = 5, ResetAfterGoalDelay = 2, PointsPerGoal = 3 }, "host", "frame", "match");
         Assert.Equal((5, 2f, 600f), (Match.goalsRequired, Match.resetAfterGoalDelay, Match.MatchSecondsRemaining.Value));
@@ -200,7 +200,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_Arena_walls_from_the_layout_for_host_and_client()
+    public void Arena_walls_from_the_layout_for_host_and_client()
     {
         var layout = new WallLayout { Scene = "Arena", Lines = { new() { new[] { 10f, 0f, 10f }, new[] { 10f, 0f, -10f } } } };
         Start(new RuleSet { ArenaWalls = true }, "host", "frame");
@@ -228,7 +228,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_Wall_editor_places_saves_and_deletes()
+    public void Wall_editor_places_saves_and_deletes()
     {
         string file = WallLayout.PathFor("Arena");
         Start(new RuleSet(), "host", "key f7", "frame");
@@ -253,7 +253,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_Unload_puts_every_asset_value_back()
+    public void Unload_puts_every_asset_value_back()
     {
         Start(new RuleSet { DungMaxSize = 9, MergesPastMaxToExplode = 20, BeetleSpeedMult = 3, MatchSeconds = 60 }, "host", "frame");
         Host.Mod.OnDeinitializeMelon();

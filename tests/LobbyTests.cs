@@ -20,7 +20,7 @@ public class LobbyTests
     static string Status => Screen.GetComponentsInChildren<TMP_Text>(true).First(t => t.text != "MATCH RULES").text;
 
     [Fact]
-    public void J12_Lobby_match_rules_screen_edits_the_rules_for_the_room()
+    public void Lobby_match_rules_screen_edits_the_rules_for_the_room()
     {
         Start(new RuleSet(), "host", "member Carl", "scene Lobby", "wait 0.3");
         Assert.False(Screen.activeSelf);
