@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
-using BeetleballMatchRules;
 using BeetleballMatchRules.Core;
 using BeetleballMatchRules.Rules;
 using GameHost;
