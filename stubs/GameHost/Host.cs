@@ -315,7 +315,7 @@ public static class Host
         }
         List<BoxCollider> walls = Walls();
         Console.WriteLine($"walls: {walls.Count} colliders" + string.Concat(walls.Select(w => w.gameObject.layer).Distinct().Select(l => $", layer {l}")));
-        string folder = Path.Combine(MelonEnvironment.UserDataDirectory, "MatchRules");
+        string folder = PresetStore.Folder;
         if (Directory.Exists(folder))
             foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order())
                 Console.WriteLine("file: " + Path.GetRelativePath(MelonEnvironment.UserDataDirectory, file));
